@@ -31,7 +31,15 @@ public static class Logger
     public static void Error(string message) => Write("ERROR", message);
     public static void Error(string message, Exception ex) => Write("ERROR", message + " :: " + ex);
 
+    private static readonly object Gate = new();
+
     private static void Write(string level, string message)
     {
+        try
+        {
+            var line = $"{DateTime.UtcNow:yyyy-MM-dd HH:mm:ss.fff}Z [{level}] {message}{Environment.NewLine}";
+            lock (Gate) File.AppendAllText(LogPath, line);
+        }
+        catch { }
     }
 }

@@ -4,43 +4,6 @@ using Windows.Devices.Enumeration;
 namespace PhoneAppBridge.Hfp;
 
 /// <summary>
-/// HFP call states reported by <see cref="HfpCallController"/>.
-/// </summary>
-public enum HfpCallState
-{
-    /// <summary>The line is idle (CanDial == true).</summary>
-    Idle,
-    /// <summary>An outgoing call was placed via <see cref="HfpCallController.Dial"/>.</summary>
-    Dialing,
-    /// <summary>A call is in progress.</summary>
-    Active,
-    /// <summary>The call is on hold.</summary>
-    Held,
-    /// <summary>The line reported CanDial == false on a line change.</summary>
-    Ended,
-}
-
-/// <summary>Args for <see cref="HfpCallController.CallStateChanged"/>.</summary>
-public sealed class HfpCallStateChangedEventArgs : EventArgs
-{
-    public HfpCallStateChangedEventArgs(HfpCallState state, string? number)
-    {
-        State = state;
-        Number = number;
-    }
-
-    public HfpCallState State { get; }
-
-    /// <summary>The dialled number, when known; null when the phone reports a
-    /// generic state change.</summary>
-    public string? Number { get; }
-}
-
-/// <summary>Lightweight descriptor for a paired Bluetooth phone with an
-/// HFP transport, surfaced to the UI by <see cref="HfpCallController.EnumerateDevicesAsync"/>.</summary>
-public sealed record HfpDeviceInfo(string DeviceId, string Name);
-
-/// <summary>
 /// Drives the Windows.ApplicationModel.Calls PhoneLine API to use a paired
 /// Bluetooth phone as the host for HFP calls.
 ///

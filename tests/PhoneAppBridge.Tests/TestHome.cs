@@ -1,0 +1,19 @@
+using System.Runtime.CompilerServices;
+
+[assembly: Xunit.CollectionBehavior(DisableTestParallelization = true)]
+
+namespace PhoneAppBridge.Tests;
+
+/// <summary>Points the user profile at a fresh folder so settings, logs and recordings stay in it.</summary>
+internal static class TestHome
+{
+    public static readonly string Dir = Path.Combine(Path.GetTempPath(), "pab-tests-" + Guid.NewGuid().ToString("N"));
+
+    [ModuleInitializer]
+    internal static void Init()
+    {
+        Directory.CreateDirectory(Dir);
+        Environment.SetEnvironmentVariable("HOME", Dir);
+        Environment.SetEnvironmentVariable("XDG_DATA_HOME", Path.Combine(Dir, ".local", "share"));
+    }
+}
