@@ -4,7 +4,11 @@ using System.Runtime.CompilerServices;
 
 namespace PhoneAppBridge.Tests;
 
-/// <summary>Points the user profile at a fresh folder so settings, logs and recordings stay in it.</summary>
+/// <summary>
+/// Points the user profile at a fresh folder so settings, logs and recordings stay in it. And, as
+/// there is no WinRT here, makes every WinRT activation fail at once: without that WinRT.Runtime
+/// leaves a half-built module behind whose finalizer crashes the test host.
+/// </summary>
 internal static class TestHome
 {
     public static readonly string Dir = Path.Combine(Path.GetTempPath(), "pab-tests-" + Guid.NewGuid().ToString("N"));
@@ -15,5 +19,6 @@ internal static class TestHome
         Directory.CreateDirectory(Dir);
         Environment.SetEnvironmentVariable("HOME", Dir);
         Environment.SetEnvironmentVariable("XDG_DATA_HOME", Path.Combine(Dir, ".local", "share"));
+        WinRT.ActivationFactory.ActivationHandler = (name, _) => throw new PlatformNotSupportedException("no WinRT for " + name);
     }
 }
