@@ -20,7 +20,8 @@ public sealed class StubCloudFixture : IAsyncLifetime
         Http = new HttpClient { BaseAddress = new Uri(Url) };
     }
 
-    public async Task DisposeAsync() => await _app.StopAsync();
+    // Bridge clients stay connected to the end: do not wait for them to leave.
+    public async Task DisposeAsync() => await _app.StopAsync(new CancellationTokenSource(TimeSpan.FromSeconds(1)).Token);
 
     public async Task<JsonElement> PostAsync(string path, object body)
     {
