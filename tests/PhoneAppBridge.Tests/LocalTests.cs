@@ -10,6 +10,7 @@ public class LocalTests
         Directory.CreateDirectory(legacyDir);
         File.WriteAllText(Path.Combine(legacyDir, "settings.json"), "{\"hfpDeviceId\":\"legacy-phone\",\"other\":\"x\"}");
 
+        LocalSettings.Set("hfpDeviceId", null);
         LocalSettings.MigratePersistentToDisk();
         Assert.Equal("legacy-phone", LocalSettings.Get("hfpDeviceId"));
 
