@@ -16,9 +16,10 @@ internal static class TestHome
     [ModuleInitializer]
     internal static void Init()
     {
-        Directory.CreateDirectory(Dir);
+        // GetFolderPath gives "" for a folder that does not exist yet.
+        var localAppData = Directory.CreateDirectory(Path.Combine(Dir, ".local", "share")).FullName;
         Environment.SetEnvironmentVariable("HOME", Dir);
-        Environment.SetEnvironmentVariable("XDG_DATA_HOME", Path.Combine(Dir, ".local", "share"));
+        Environment.SetEnvironmentVariable("XDG_DATA_HOME", localAppData);
         WinRT.ActivationFactory.ActivationHandler = (name, _) => throw new PlatformNotSupportedException("no WinRT for " + name);
     }
 }
