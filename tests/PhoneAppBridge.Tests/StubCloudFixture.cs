@@ -41,7 +41,8 @@ public sealed class StubCloudFixture : IAsyncLifetime
 
     public static async Task Until(Func<bool> condition, int seconds = 20)
     {
-        for (var end = DateTime.UtcNow.AddSeconds(seconds); !condition() && DateTime.UtcNow < end;)
+        bool Met() { try { return condition(); } catch { return false; } }   // e.g. a sidecar being rewritten
+        for (var end = DateTime.UtcNow.AddSeconds(seconds); !Met() && DateTime.UtcNow < end;)
             await Task.Delay(50);
         Assert.True(condition());
     }
