@@ -98,6 +98,7 @@ public sealed class BridgeService
     private async Task RunPreflightAsync(string hfpDeviceId)
     {
         bool phone = await _hfp.StartAsync(hfpDeviceId);
+        if (phone) _hfp.StartCallMonitor();
         bool audio = _audio.Probe(out var audioError);
         var result = new PreflightResult(phone && audio,
             phone, phone ? $"Connected to {_hfp.BtDeviceName}." : _hfp.LastError ?? "Phone not connected.",
@@ -216,7 +217,7 @@ public sealed class BridgeService
         if (recorder != null)
             _spool.TryFinalizeRecording(callId, recorder, durationMs, DeviceId);
         OnCallStateChanged?.Invoke(this, "ended");
-        if (SelectedHfpDeviceId is { Length: > 0 } id)
-            await _hfp.StartAsync(id);
+        if (SelectedHfpDeviceId is { Length: > 0 } id && await _hfp.StartAsync(id))
+            _hfp.StartCallMonitor();
     }
 }
