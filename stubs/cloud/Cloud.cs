@@ -18,7 +18,7 @@ public sealed record HangupRequest(string CallId);
 public sealed class Device(string id)
 {
     public string Id { get; } = id;
-    public string Secret = "", PairToken = "", ShortCode = "", Country = "", BtDeviceName = "";
+    public string Secret = "", PairToken = "", ShortCode = "";
     public string? Owner;
     public PoolState Pool = new(true, false, null, 0);
     public Connection? Socket;
@@ -105,8 +105,6 @@ public static class Cloud
             d.Secret = Token();
             d.PairToken = Token();
             d.ShortCode = RandomNumberGenerator.GetInt32(1_000_000).ToString("D6");
-            d.Country = p.Country;
-            d.BtDeviceName = p.BtDeviceName ?? "";
             d.Owner = null;
             return Results.Ok(new { deviceSecret = d.Secret, pairToken = d.PairToken, shortCode = d.ShortCode });
         });
