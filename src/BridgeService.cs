@@ -22,6 +22,7 @@ public sealed class BridgeService
     private CallRecorder? _recorder;
     private string? _callId;
     private DateTime _callStartedUtc;
+    private Task _calls = Task.CompletedTask;
 
     public event EventHandler<string>? OnStatus;
     public event EventHandler<BridgePairState>? OnPairStateChanged;
@@ -173,8 +174,8 @@ public sealed class BridgeService
             client.Stop();
             SetState(BridgePairState.SelectCountry);
         };
-        client.OnPlaceCall += (_, m) => _ = Task.Run(() => PlaceCall(m));
-        client.OnHangup += (_, m) => _ = Task.Run(() => HangupAsync(m));
+        client.OnPlaceCall += (_, m) => _calls = _calls.ContinueWith(_ => PlaceCall(m), TaskScheduler.Default);
+        client.OnHangup += (_, m) => _calls = _calls.ContinueWith(_ => HangupAsync(m), TaskScheduler.Default).Unwrap();
         _client = client;
         _ = client.StartAsync();
     }

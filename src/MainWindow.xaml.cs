@@ -232,7 +232,7 @@ public sealed partial class MainWindow : Window
         catch (Exception ex)
         {
             CmbCountry.Items.Clear();
-            CmbCountry.Items.Add($"Failed to load countries: {ex.Message}");
+            CmbCountry.PlaceholderText = $"Failed to load countries: {ex.Message}";
         }
     }
 
@@ -259,6 +259,7 @@ public sealed partial class MainWindow : Window
                 ShowPanel("Call");
                 TxtCallState.Text = state;
                 TxtCallTo.Text = "";
+                TxtCallTimer.Text = "00:00";
                 _timer.Start();
                 break;
             case "active":

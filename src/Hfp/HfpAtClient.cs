@@ -52,7 +52,7 @@ namespace PhoneAppBridge.Hfp
                     return null;
                 }
 
-                RfcommDeviceService service = services.Services[0];
+                using RfcommDeviceService service = services.Services[0];
                 HfpAtClient client = new HfpAtClient();
                 client._socket = new StreamSocket();
                 using (CancellationTokenSource timeout = CancellationTokenSource.CreateLinkedTokenSource(ct))

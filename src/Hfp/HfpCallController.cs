@@ -106,7 +106,10 @@ public sealed class HfpCallController : IDisposable
 
         // Switching phones — release the existing transport before connecting to the new one.
         if (_phoneLine != null || _transport != null)
+        {
+            try { _transport?.UnregisterApp(); } catch { }
             ResetConnection();
+        }
 
         LastError = null;
 
@@ -314,7 +317,7 @@ public sealed class HfpCallController : IDisposable
                 try
                 {
                     var line = await PhoneLine.FromIdAsync(_activeLineId);
-                    canDial = line?.CanDial ?? true;
+                    canDial = line?.CanDial ?? false;
                 }
                 catch (Exception ex)
                 {
@@ -470,6 +473,7 @@ public sealed class HfpCallController : IDisposable
         }
         catch { }
 
+        try { _transport?.UnregisterApp(); } catch { }
         _transport = null;
         _phoneLine = null;
         _store = null;

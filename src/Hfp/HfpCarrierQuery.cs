@@ -27,7 +27,7 @@ public static class HfpCarrierQuery
     {
         int idx = resp.IndexOf("+COPS:", StringComparison.OrdinalIgnoreCase); if (idx < 0) return;
         string[] parts = resp[idx..].Split(new[] { '\r', '\n' })[0].Split(',');
-        if (parts.Length < 4) return;
+        if (parts.Length < 3) return;
         string oper = parts[2].Trim().Trim('"');
         if (oper.All(char.IsDigit) && oper.Length >= 5) { result.MCC = oper[..3]; result.MNC = oper[3..]; }
         else result.Name = oper;

@@ -118,7 +118,8 @@ public sealed class RecordingSpool : IDisposable
             CreatedUtc = DateTime.UtcNow,
             NextAttemptUtc = DateTime.UtcNow // first attempt as soon as the loop wakes
         };
-        WriteMeta(meta);
+        if (!WriteMeta(meta))
+            throw new IOException("cannot write sidecar " + MetaPath(callId));
         try { _wake.Release(); } catch { }
     }
 
@@ -262,16 +263,18 @@ public sealed class RecordingSpool : IDisposable
         return list;
     }
 
-    private void WriteMeta(Meta meta)
+    private bool WriteMeta(Meta meta)
     {
         try
         {
             File.WriteAllText(MetaPath(meta.CallId),
                 JsonSerializer.Serialize(meta, new JsonSerializerOptions { WriteIndented = true }));
+            return true;
         }
         catch (Exception ex)
         {
             DiagLog($"call {meta.CallId}: cannot write sidecar: {ex.Message}");
+            return false;
         }
     }
 

@@ -137,7 +137,7 @@ public sealed class BridgeClient : IDisposable
                     Total = total,
                     Data = Convert.ToBase64String(bytes, offset, count)
                 };
-                await SendAsync(chunk);
+                await SendAsync(chunk, timeoutCts.Token);
 
                 if (seq < total - 1)
                     await Task.Delay(RecordingChunkGap, timeoutCts.Token);
@@ -170,10 +170,10 @@ public sealed class BridgeClient : IDisposable
 
     public void Dispose() => Stop();
 
-    public ValueTask SendAsync(object payload)
+    public ValueTask SendAsync(object payload, CancellationToken ct = default)
     {
         string json = JsonSerializer.Serialize(payload);
-        return _send.Writer.WriteAsync(json);
+        return _send.Writer.WriteAsync(json, ct);
     }
 
     private async Task RunLoopAsync(CancellationToken token)

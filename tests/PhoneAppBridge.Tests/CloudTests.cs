@@ -83,6 +83,20 @@ public class CloudTests(StubCloudFixture cloud)
     }
 
     [Fact]
+    public async Task UploadOnADroppedSocket_StillEndsWhenCanceled()
+    {
+        var id = NewId();
+        var secret = await cloud.PairAsync(id, "hank");
+        using var client = await ConnectAsync(id, secret);
+        client.OnStatus += (_, m) => { if (m.Contains("uploading over ws")) client.Stop(); };
+        var path = Path.Combine(TestHome.Dir, NewId() + ".ogg");
+        File.WriteAllBytes(path, new byte[100 * 49152]);
+
+        var upload = client.TryUploadRecordingAsync(NewId(), path, 1000, () => false, new CancellationTokenSource(TimeSpan.FromSeconds(3)).Token);
+        Assert.Equal((false, "canceled"), await upload.WaitAsync(TimeSpan.FromSeconds(20)));
+    }
+
+    [Fact]
     public async Task RefusedUpload_FallsBackToHttp_OrBacksOffWithTheAttemptInTheSidecar()
     {
         var id = NewId();

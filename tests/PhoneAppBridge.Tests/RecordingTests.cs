@@ -83,5 +83,9 @@ public class RecordingTests
         Assert.False(spool.TryFinalizeRecording("call-2", new CallRecorder(), 0, "dev-1"));
         Assert.False(File.Exists(Path.Combine(dir, "call-2.ogg")));
         Assert.Equal(1, spool.PendingCount());
+
+        Directory.CreateDirectory(Path.Combine(dir, "call-3.json"));   // the sidecar cannot be written
+        Assert.False(spool.TryFinalizeRecording("call-3", RecorderWithTone(16000), 1000, "dev-1"));
+        Assert.False(File.Exists(Path.Combine(dir, "call-3.ogg")));
     }
 }
