@@ -18,11 +18,11 @@ public sealed class CallRecorder
     {
         byte[] phone, remote;
         lock (_lock) { if (_finished) return false; _finished = true; phone = _phone.ToArray(); remote = _remote.ToArray(); }
-        int n = Math.Max(phone.Length, remote.Length) / 2;
+        int n = Math.Max(phone.Length, remote.Length) / VirtualCableAudio.BytesPerSample;
         if (n == 0) return false;
-        IOpusEncoder encoder = OpusCodecFactory.CreateEncoder(16000, 1, OpusApplication.OPUS_APPLICATION_VOIP);
+        IOpusEncoder encoder = OpusCodecFactory.CreateEncoder(VirtualCableAudio.SampleRate, VirtualCableAudio.Channels, OpusApplication.OPUS_APPLICATION_VOIP);
         encoder.Bitrate = 16000;
-        var writer = new OpusOggWriteStream(encoder, sink, null, 16000, 5, true);
+        var writer = new OpusOggWriteStream(encoder, sink, null, VirtualCableAudio.SampleRate, 5, true);
         var mixed = new short[ChunkSamples];
         for (int off = 0; off < n; off += ChunkSamples)
         {
@@ -37,12 +37,12 @@ public sealed class CallRecorder
     {
         for (int i = 0; i < count; i++)
         {
-            int byteIndex = (sampleOffset + i) * 2;
+            int byteIndex = (sampleOffset + i) * VirtualCableAudio.BytesPerSample;
             int p = byteIndex + 1 < phone.Length ? BitConverter.ToInt16(phone, byteIndex) : 0;
-            short r = byteIndex + 1 < remote.Length ? BitConverter.ToInt16(remote, byteIndex) : (short)0;
+            int r = byteIndex + 1 < remote.Length ? BitConverter.ToInt16(remote, byteIndex) : 0;
             int mixed = (p + r) / 2;
-            if (mixed > 32767) mixed = 32767;
-            if (mixed < -32768) mixed = -32768;
+            if (mixed > short.MaxValue) mixed = short.MaxValue;
+            if (mixed < short.MinValue) mixed = short.MinValue;
             dest[i] = (short)mixed;
         }
     }
