@@ -150,7 +150,7 @@ public sealed class VirtualCableAudio : IDisposable
         try
         {
             var en = new MMDeviceEnumerator();
-            string E(DataFlow flow)
+            string Endpoints(DataFlow flow)
             {
                 var names = new List<string>();
                 foreach (var d in en.EnumerateAudioEndPoints(flow, DeviceState.Active | DeviceState.Disabled | DeviceState.Unplugged | DeviceState.NotPresent))
@@ -168,7 +168,7 @@ public sealed class VirtualCableAudio : IDisposable
                 return string.Join(" | ", names);
             }
 
-            return $"render=[{E(DataFlow.Render)}]; capture=[{E(DataFlow.Capture)}]";
+            return $"render=[{Endpoints(DataFlow.Render)}]; capture=[{Endpoints(DataFlow.Capture)}]";
         }
         catch (Exception ex) { return $"<enumeration failed: 0x{ex.HResult:X8} {ex.Message}>"; }
     }
@@ -205,13 +205,12 @@ public sealed class VirtualCableAudio : IDisposable
         try
         {
             var en = new MMDeviceEnumerator();
-            var states = HfpSearchStates;
-            var renders = en.EnumerateAudioEndPoints(DataFlow.Render, states);
-            var captures = en.EnumerateAudioEndPoints(DataFlow.Capture, states);
+            var renders = en.EnumerateAudioEndPoints(DataFlow.Render, HfpSearchStates);
+            var captures = en.EnumerateAudioEndPoints(DataFlow.Capture, HfpSearchStates);
             var (r, c) = FindHfpPair(renders, captures, phoneNameHint);
             if (r != null && c != null) return true;
 
-            var (cr, cc) = FindHfpPairByBtContainer(en, btContainerId, states);
+            var (cr, cc) = FindHfpPairByBtContainer(en, btContainerId, HfpSearchStates);
             if (cr != null && cc != null)
             {
                 Logger.Info($"HfpEndpointExists: matched phone HF endpoint via BT container " +
@@ -423,12 +422,12 @@ public sealed class VirtualCableAudio : IDisposable
 
     private byte[] GenerateTone(int byteLen)
     {
-        int sampleCount = byteLen / 2;
-        var buf = new byte[sampleCount * 2];
+        int sampleCount = byteLen / BytesPerSample;
+        var buf = new byte[sampleCount * BytesPerSample];
         double phaseStep = 2 * Math.PI * ToneFrequencyHz / BridgeFormat.SampleRate;
         for (int i = 0; i < sampleCount; i++)
         {
-            short s = (short)(Math.Sin(_tonePhase) * ToneAmplitude * 32767);
+            short s = (short)(Math.Sin(_tonePhase) * ToneAmplitude * short.MaxValue);
             _tonePhase += phaseStep;
             if (_tonePhase > 2 * Math.PI) _tonePhase -= 2 * Math.PI;
             buf[2 * i] = (byte)(s & 0xFF);
@@ -640,7 +639,7 @@ public sealed class VirtualCableAudio : IDisposable
     ///   2) "&lt;phone_hint&gt; Hands-Free".
     ///   3) Any name containing the phone hint.</summary>
     private static (MMDevice? Render, MMDevice? Capture) FindHfpPair(
-        System.Collections.Generic.IEnumerable<MMDevice> renders, System.Collections.Generic.IEnumerable<MMDevice> captures,
+        IEnumerable<MMDevice> renders, IEnumerable<MMDevice> captures,
         string? phoneNameHint)
     {
         var rList = renders as IReadOnlyList<MMDevice> ?? renders.ToList();
@@ -792,11 +791,11 @@ public sealed class VirtualCableAudio : IDisposable
             var bag = dev.Properties;
             if (bag == null || !bag.Contains(PKEY_Device_ContainerId)) return null;
             var v = bag[PKEY_Device_ContainerId].Value;
-            string raw = v switch
+            string? raw = v switch
             {
                 Guid g => g.ToString("D"),
                 string s => s,
-                _ => null!,
+                _ => null,
             };
             return NormalizeGuid(raw);
         }
