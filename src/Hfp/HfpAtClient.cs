@@ -185,8 +185,7 @@ namespace PhoneAppBridge.Hfp
 
         private static async Task<BluetoothDevice> ResolvePhoneAsync(string containerId, string deviceNameHint, Action<string> log, CancellationToken ct)
         {
-            Guid wanted = Guid.Empty;
-            Guid.TryParse(containerId, out wanted);
+            Guid.TryParse(containerId, out Guid wanted);
 
             DeviceInformationCollection paired;
             try
@@ -234,10 +233,9 @@ namespace PhoneAppBridge.Hfp
         private static bool TryGetContainer(DeviceInformation di, out Guid container)
         {
             container = Guid.Empty;
-            object value;
             foreach (string key in new[] { "System.Devices.ContainerId", "System.Devices.Aep.ContainerId" })
             {
-                if (di.Properties?.TryGetValue(key, out value) == true)
+                if (di.Properties?.TryGetValue(key, out object value) == true)
                 {
                     if (value is Guid g)
                     {
