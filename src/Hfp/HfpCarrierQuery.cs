@@ -32,7 +32,7 @@ public static class HfpCarrierQuery
         if (oper.All(char.IsDigit) && oper.Length >= 5) { result.MCC = oper[..3]; result.MNC = oper[3..]; }
         else result.Name = oper;
         if (parts.Length >= 4 && int.TryParse(parts[3].Trim(), out int act))
-            result.Country = act switch { 0 => "GSM", 2 => "UTRAN", 7 => "LTE", _ => "" };
+            result.AccessTechnology = act switch { 0 => "GSM", 2 => "UTRAN", 7 => "LTE", _ => "" };
     }
     private static string ExtractLine(string resp)
     {
@@ -63,7 +63,7 @@ public static class HfpCarrierQuery
         public string Name { get; set; } = "";
         public string MCC { get; set; } = "";
         public string MNC { get; set; } = "";
-        public string Country { get; set; } = "";
+        public string AccessTechnology { get; set; } = "";
         public string IMSI { get; set; } = "";
         public string Manufacturer { get; set; } = "";
         public string RawJSON { get; set; } = "";
