@@ -104,13 +104,13 @@ public sealed partial class MainWindow : Window
     private void RenderHfpDevices(IReadOnlyList<PhoneAppBridge.Hfp.HfpDeviceInfo> devices)
     {
         CmbHfpDevice.Items.Clear();
-        var rejectId = App.Bridge?.SelectedHfpDeviceId;
+        var selectedId = App.Bridge?.SelectedHfpDeviceId;
         int selectIndex = 0;
         for (var i = 0; i < devices.Count; i++)
         {
             CmbHfpDevice.Items.Add(devices[i]);
-            if (!string.IsNullOrEmpty(rejectId)
-                && string.Equals(devices[i].Id, rejectId, StringComparison.OrdinalIgnoreCase))
+            if (!string.IsNullOrEmpty(selectedId)
+                && string.Equals(devices[i].Id, selectedId, StringComparison.OrdinalIgnoreCase))
                 selectIndex = i;
         }
         if (CmbHfpDevice.Items.Count > 0)
@@ -293,20 +293,16 @@ public sealed partial class MainWindow : Window
 
         if (ps.PoolBlocked && ps.PoolBlockedUntil is { } until)
         {
-            var colorB = Microsoft.UI.ColorHelper.FromArgb(0xFF, 0xF8, 0xD7, 0xDA);
-            PoolStateBanner.Background = new SolidColorBrush(colorB);
-            var fg = Microsoft.UI.ColorHelper.FromArgb(0xFF, 0x84, 0x20, 0x29);
-            TxtPoolState.Foreground = new SolidColorBrush(fg);
+            PoolStateBanner.Background = new SolidColorBrush(Microsoft.UI.ColorHelper.FromArgb(0xFF, 0xF8, 0xD7, 0xDA));
+            TxtPoolState.Foreground = new SolidColorBrush(Microsoft.UI.ColorHelper.FromArgb(0xFF, 0x84, 0x20, 0x29));
             TxtPoolDetail.Foreground = TxtPoolState.Foreground;
             TxtPoolState.Text = "Blocked — not accepting calls";
             TxtPoolDetail.Text = $"Until {until.ToLocalTime():g}. Return to pool via Telegram Mini App after the block expires.";
             return;
         }
 
-        var colorW = Microsoft.UI.ColorHelper.FromArgb(0xFF, 0xFF, 0xF3, 0xCD);
-        PoolStateBanner.Background = new SolidColorBrush(colorW);
-        var fgW = Microsoft.UI.ColorHelper.FromArgb(0xFF, 0x66, 0x4D, 0x03);
-        TxtPoolState.Foreground = new SolidColorBrush(fgW);
+        PoolStateBanner.Background = new SolidColorBrush(Microsoft.UI.ColorHelper.FromArgb(0xFF, 0xFF, 0xF3, 0xCD));
+        TxtPoolState.Foreground = new SolidColorBrush(Microsoft.UI.ColorHelper.FromArgb(0xFF, 0x66, 0x4D, 0x03));
         TxtPoolDetail.Foreground = TxtPoolState.Foreground;
         TxtPoolState.Text = "Suspected — not accepting calls";
         TxtPoolDetail.Text = ps.SuspectedTodayCount > 0
