@@ -50,7 +50,7 @@ public sealed class HfpCallController : IDisposable
     /// <summary>Device id of the Bluetooth phone this controller is (or last was) connected to; null if none has been selected.</summary>
     public string? SelectedDeviceId => _selectedDeviceId;
 
-    private System.Threading.CancellationTokenSource? _monitorCts;
+    private CancellationTokenSource? _monitorCts;
     private bool _disposed;
 
     /// <summary>True once <see cref="StartAsync"/> has resolved a live default line.</summary>
@@ -294,7 +294,7 @@ public sealed class HfpCallController : IDisposable
         StopCallMonitor();
         if (_phoneLine is null) return;
 
-        _monitorCts = new System.Threading.CancellationTokenSource();
+        _monitorCts = new CancellationTokenSource();
         _ = MonitorLoopAsync(_monitorCts.Token);
     }
 
@@ -306,7 +306,7 @@ public sealed class HfpCallController : IDisposable
         _monitorCts = null;
     }
 
-    private async Task MonitorLoopAsync(System.Threading.CancellationToken ct)
+    private async Task MonitorLoopAsync(CancellationToken ct)
     {
         bool? lastCanDial = null;
         try
@@ -430,7 +430,7 @@ public sealed class HfpCallController : IDisposable
                 deviceId, new[] { "System.Devices.ContainerId" });
             if (info?.Properties != null
                 && info.Properties.TryGetValue("System.Devices.ContainerId", out var cv)
-                && cv is System.Guid g)
+                && cv is Guid g)
             {
                 return g.ToString("D");
             }

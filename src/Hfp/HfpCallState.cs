@@ -1,7 +1,3 @@
-using Windows.Devices.Bluetooth;
-using Windows.Devices.Enumeration;
-using Windows.Media.Devices;
-
 namespace PhoneAppBridge.Hfp;
 
 public enum HfpCallState
